@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Reactive.Disposables;
+
+namespace Plugin.Ixtano.App.Workers
+{
+    public static class Workers
+    {
+        public static void Initialize(Stack<IDisposable> subscriptions)
+        {
+            subscriptions.Push(new CompositeDisposable
+            {
+                new TimeToCoockingDetectWorker(),
+                new SendFiscalDataWorker(),
+            });
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Windows;
+using Plugin.Ixtano.App.Wpf.Base;
+using Plugin.Ixtano.App.Wpf.Models.Configs;
+using Plugin.Ixtano.App.Wpf.ViewModels.Configs;
+using Resto.Front.Api.UI;
+
+namespace Plugin.Ixtano.App.Wpf.Views.Configs
+{
+    public partial class IxtanoConfiguratorView
+    {
+        public IxtanoConfiguratorView()
+        {
+            InitializeComponent();
+        }
+
+        public static Window Generator(IViewManager viewManager)
+        {
+            var view = new IxtanoConfiguratorView();
+            var model = new IxtanoConfiguratorModel(viewManager);
+            var viewModel = new IxtanoConfiguratorViewModel();
+            var window = MvvmFactory.CreateWindow(model, viewModel, view);
+            return window;
+        }
+    }
+}
