@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.Linq;
+using Clients.Click.Models;
+using Plugin.Ixtano.App.Extensions.Order;
+using Plugin.Ixtano.App.Models;
+using Plugin.Ixtano.App.Processors.Click;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Payments;
+
+namespace Plugin.Ixtano.App.Extensions.Click
+{
+    public static class ClickOrderExtensions
+    {
+        private const int PaidStatus = 2;
+
+        public static List<IPaymentType> GetClickCallCenterPaymentTypes(this IOperationService operations) =>
+            operations.GetPaymentTypes().Where(type => ClickCallCenterPaymentProcessor.PaymentNames.Contains(type.Name)).ToList();
+
+        public static IPaymentType GetClickPaymentType(this IOperationService operations) =>
+            operations.GetPaymentTypes().FirstOrDefault(type => ClickPaymentProcessor.PaymentNames.Contains(type.Name));
+
+        /// <summary>
+        /// Позиции заказа для фискализации в Click
+        /// </summary>
+        public static List<FiscalItem> ToFiscalItems(this IOrder order) =>
+            order.Items
+                .Where(item => !item.Deleted)
+                .OfType<IOrderProductItem>()
+                .Select(item =>
+                {
+                    var product = item.Product.GetFiscalProduct();
+                    return new FiscalItem
+                    {
+                        Name = product.Name ?? item.Product.Name,
+                        Spic = product.Ikpu,
+                        PackageCode = product.PackageCode,
+                        Price = item.ResultSum.ToTiins(),
+                        Amount = item.Amount,
+                        VatPercent = (int)(item.Product.TaxPercent ?? 0)
+                    };
+                })
+                .ToList();
+
+        /// <summary>
+        /// Проверить оплату в Click; оплаченный платеж сохраняется в заказе по id типа оплаты
+        /// </summary>
+        public static bool CheckClickPay(this IPaymentItem paymentItem, IOrder order, string merchantTransId)
+        {
+            var status = PluginContext.MerchantClient.GetPaymentStatus(merchantTransId);
+            if (status?.PaymentStatus != PaidStatus)
+                return false;
+
+            order.SetExternalData(paymentItem.Type.Id.ToString(),
+                new ClickPaymentCustomData { MerchantTransId = merchantTransId, PaymentId = status.PaymentId });
+            return true;
+        }
+    }
+}
