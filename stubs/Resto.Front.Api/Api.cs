@@ -58,7 +58,6 @@ namespace Resto.Front.Api
 
     public interface ITerminal
     {
-        Guid Id { get; }
         bool IsMain { get; }
     }
 
@@ -170,7 +169,6 @@ namespace Resto.Front.Api.Data.Orders
         DateTime ExpectedDeliverTime { get; }
         TimeSpan? Duration { get; }
         bool HasProblem { get; }
-        string Problem { get; }
     }
 
     public interface IOrderRootItem

@@ -111,7 +111,6 @@ namespace Resto.Front.Api.Host
         public ConcurrentQueue<string> Lines { get; } = new ConcurrentQueue<string>();
         /// <summary>The order that a cashier has open in the order editor.</summary>
         public HallOrder OpenOrder { get; set; }
-        public Guid Id { get; } = Guid.NewGuid();
         public bool IsMain { get; set; } = true;
         public IEnumerable<string> Buttons => buttons.Keys.ToList();
         public IObservable<IOrder> OrderChanged => orderChanged;

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using Clients.Click.Models;
+using Clients.PayMe.Enums;
 using Plugin.Ixtano.App.Extensions.Order;
+using Plugin.Ixtano.App.Extensions.PayMe;
 using Plugin.Ixtano.App.Models;
 using Plugin.Ixtano.App.Processors.Click;
 using Resto.Front.Api;
@@ -21,24 +23,18 @@ namespace Plugin.Ixtano.App.Extensions.Click
             operations.GetPaymentTypes().FirstOrDefault(type => ClickPaymentProcessor.PaymentNames.Contains(type.Name));
 
         /// <summary>
-        /// Позиции заказа для фискализации в Click
+        /// Позиции чека заказа для фискализации в Click
         /// </summary>
         public static List<FiscalItem> ToFiscalItems(this IOrder order) =>
-            order.Items
-                .Where(item => !item.Deleted)
-                .OfType<IOrderProductItem>()
-                .Select(item =>
+            order.ToDetail(ReceiptType.Pay).Items
+                .Select(item => new FiscalItem
                 {
-                    var product = item.Product.GetFiscalProduct();
-                    return new FiscalItem
-                    {
-                        Name = product.Name ?? item.Product.Name,
-                        Spic = product.Ikpu,
-                        PackageCode = product.PackageCode,
-                        Price = item.ResultSum.ToTiins(),
-                        Amount = item.Amount,
-                        VatPercent = (int)(item.Product.TaxPercent ?? 0)
-                    };
+                    Name = item.Title,
+                    Spic = item.Code,
+                    PackageCode = item.PackageCode,
+                    Price = (long)(item.Price * item.Count),
+                    Amount = item.Count,
+                    VatPercent = item.VatPercent
                 })
                 .ToList();
 
