@@ -17,10 +17,10 @@ namespace Plugin.Ixtano.App.Extensions.Click
         private const int PaidStatus = 2;
 
         public static List<IPaymentType> GetClickCallCenterPaymentTypes(this IOperationService operations) =>
-            operations.GetPaymentTypes().Where(type => ClickCallCenterPaymentProcessor.PaymentNames.Contains(type.Name)).ToList();
+            operations.GetPaymentTypesNamed(ClickCallCenterPaymentProcessor.PaymentNames);
 
         public static IPaymentType GetClickPaymentType(this IOperationService operations) =>
-            operations.GetPaymentTypes().FirstOrDefault(type => ClickPaymentProcessor.PaymentNames.Contains(type.Name));
+            operations.GetPaymentTypesNamed(ClickPaymentProcessor.PaymentNames).FirstOrDefault();
 
         /// <summary>
         /// Позиции чека заказа для фискализации в Click

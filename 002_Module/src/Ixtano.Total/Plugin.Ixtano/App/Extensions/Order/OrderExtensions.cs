@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Clients.Ixtano.Models;
 using Newtonsoft.Json;
@@ -19,6 +20,12 @@ namespace Plugin.Ixtano.App.Extensions.Order
             order.Payments
                 .Where(item => paymentType != null ? item.Type.Id == paymentType.Id : item.Type.Name.StartsWith(prefix))
                 .Sum(item => item.Sum);
+
+        /// <summary>
+        /// Типы оплат с данными названиями
+        /// </summary>
+        public static List<IPaymentType> GetPaymentTypesNamed(this IOperationService operations, string[] names) =>
+            operations.GetPaymentTypes().Where(type => names.Contains(type.Name)).ToList();
 
         public static void SetDeliveryProblem(this IOrder order, IOperationService operations, string problem) =>
             operations.ChangeDeliveryProblem((IDeliveryOrder)order, problem, PluginContext.Credentials);

@@ -14,10 +14,10 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
     public static class PayMeOrderExtensions
     {
         public static List<IPaymentType> GetPayMeCallCenterPaymentTypes(this IOperationService operations) =>
-            operations.GetPaymentTypes().Where(type => PayMeCallCenterPaymentProcessor.PaymentNames.Contains(type.Name)).ToList();
+            operations.GetPaymentTypesNamed(PayMeCallCenterPaymentProcessor.PaymentNames);
 
         public static IPaymentType GetPayMePaymentType(this IOperationService operations) =>
-            operations.GetPaymentTypes().FirstOrDefault(type => PayMePaymentProcessor.PaymentNames.Contains(type.Name));
+            operations.GetPaymentTypesNamed(PayMePaymentProcessor.PaymentNames).FirstOrDefault();
 
         /// <summary>
         /// Детализация чека PayMe с ИКПУ и кодами упаковки

@@ -14,7 +14,7 @@ namespace Plugin.Ixtano.App.Extensions.Uzum
         private const string PaidStatus = "COMPLETED";
 
         public static List<IPaymentType> GetUzumCallCenterPaymentTypes(this IOperationService operations) =>
-            operations.GetPaymentTypes().Where(type => UzumCallCenterPaymentProcessor.PaymentNames.Contains(type.Name)).ToList();
+            operations.GetPaymentTypesNamed(UzumCallCenterPaymentProcessor.PaymentNames);
 
         /// <summary>
         /// Проверить оплату в Uzum; оплаченный платеж сохраняется в заказе по id типа оплаты
