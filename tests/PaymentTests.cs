@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Clients.Uzum.Models;
@@ -39,12 +40,15 @@ namespace Plugin.Ixtano.Tests
         {
             StartPlugin();
             Settings.WaitingForPaymentInMinutes = 0;
-            var unpaid = Host.AddOrder(Delivery("+998901112233", ("PayMe КЦ", 98000)));
+            Settings.PayMeServer = Settings.ClickServer = "http://127.0.0.1:1";
+            var unpaid = Host.AddOrder(Delivery("+998901112233", ("Uzum КЦ", 98000)));
             var phoneless = Host.AddOrder(Delivery(null, ("Click КЦ", 98000)));
-            Host.AddPayment(Host.AddOrder(new HallOrder()), "Uzum КЦ", 1000);
+            var failed = new[] { "PayMe КЦ", "Click КЦ" }.Select(type => Host.AddOrder(Delivery("+998901112233", (type, 98000)))).ToList();
+            Assert.Null(Host.AddPayment(Host.AddOrder(new HallOrder()), "Uzum КЦ", 1000));
 
             WaitFor(() => unpaid.Problem == "Время ожидания оплаты истекло."
-                          && phoneless.Problem == "Отсутствует номер телефона, не возможно создать платеж.");
+                          && phoneless.Problem == "Отсутствует номер телефона, не возможно создать платеж."
+                          && failed.All(order => order.Problem == "Не удалось провести оплату заказа, попробуйте еще раз или выберите другой тип оплаты."));
             Assert.Contains(Host.Lines, line => line.StartsWith("ERROR POPUP Тип оплаты Uzum КЦ не предназначен для использования в зале."));
         }
 
@@ -64,6 +68,11 @@ namespace Plugin.Ixtano.Tests
             Assert.Equal(new long?[] { 67, 67, 66 }, items.Select(item => item.ReceiptParams.Voucher));
             Assert.Equal(new uint?[] { 100000, null, null }, items.Select(item => item.ReceiptParams.Discount));
             Assert.All(items, item => Assert.Equal("309876543", item.ReceiptParams.Tin));
+            order.Payments[0] = Host.NewPayment("#Сертификат", 1);
+            Assert.Equal(new long?[] { 33, 33, 34 }, order.ToRegisterBody().MerchantParams.Cart.Items.Select(item => item.ReceiptParams.Voucher));
+            order.Items[2] = new ProductItem(Host.GetProductById(Samsa), 0.5m);
+            var half = order.ToRegisterBody().MerchantParams.Cart.Items[2];
+            Assert.Equal((0.5m, 400000L), (half.Quantity, half.Total));
 
             order.Items.Add(new ProductItem(Host.GetProductById(Tea), 1));
             Assert.Equal("Не удалось найти код упаковки по товару Чай.", Assert.Throws<FiscalizationException>(() => order.ToRegisterBody()).Message);
@@ -89,6 +98,10 @@ namespace Plugin.Ixtano.Tests
             CustomerPays(order.Id);
             Assert.True(processor.CheckPay(order, item, paymentId));
             Assert.NotNull(Host.TryGetOrderExternalDataByKey(order, item.Type.Id.ToString()));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            Assert.DoesNotContain(",", processor.GetPayUrl(paymentId, Host.NewPayment(type, 0.5m)));
+            CultureInfo.CurrentCulture = culture;
         }
 
         [Fact]

@@ -260,7 +260,7 @@ namespace Plugin.Ixtano.App.Workers
         {
             if (hallPaymentType != null && orderPaymentTypeIds.Contains(hallPaymentType.Id))
             {
-                if (order.GetExternalData<PayMePaymentCustomData>(hallPaymentType.Id.ToString()) == null)
+                if (order.GetExternalData<TPaymentCustomData>(hallPaymentType.Id.ToString()) == null)
                     return false;
             }
 

@@ -87,7 +87,7 @@ namespace Clients.Click
                 new { service_id = _config.ServiceId, payment_id = paymentId, items, received_ecash = receivedEcash, received_cash = 0, received_card = 0 });
 
         public string GetPayUrl(string merchantTransId, decimal amount) =>
-            $"{_config.Server}/pay/{merchantTransId}?service_id={_config.ServiceId}&merchant_id={_config.MerchantId}&amount={amount}";
+            FormattableString.Invariant($"{_config.Server}/pay/{merchantTransId}?service_id={_config.ServiceId}&merchant_id={_config.MerchantId}&amount={amount}");
 
         private T Send<T>(string method, string path, object body)
         {

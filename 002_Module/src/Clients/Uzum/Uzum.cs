@@ -59,7 +59,7 @@ namespace Clients.Uzum.Models
     {
         public string Title { get; set; }
         public string ProductId { get; set; }
-        public uint Quantity { get; set; }
+        public decimal Quantity { get; set; }
         public uint UnitPrice { get; set; }
         public long Total { get; set; }
         public ReceiptParams ReceiptParams { get; set; }
@@ -90,7 +90,7 @@ namespace Clients.Uzum.Models
     public class RefundItem
     {
         public string ProductId { get; set; }
-        public uint Quantity { get; set; }
+        public decimal Quantity { get; set; }
         public ReceiptParams ReceiptParams { get; set; }
     }
 

@@ -19,7 +19,7 @@ namespace Plugin.Ixtano.App.Wpf
             if (guestView == null)
                 return PhoneKeyboardView.Generator("Телефон гостя", "Введите номер телефона гостя для отправки счета", sendToPhone, cancel);
 
-            guestView.Model.ShowPayUrl(payUrl);
+            guestView.Dispatcher.Invoke(() => guestView.Model.ShowPayUrl(payUrl));
             ScreenChangeHandler.CloseGuestWindow = () => guestView.Dispatcher.BeginInvoke(new Action(guestView.Close));
             return null;
         }

@@ -63,6 +63,7 @@ namespace Plugin.Ixtano.App.Processors.Click
             {
                 vm.ShowErrorPopup(
                     $"Тип оплаты {paymentItem.Type.Name} не предназначен для использования в зале.\nДля корректной работы его необходимо удалить из заказа.");
+                throw new PaymentActionCancelledException();
             }
         }
 
@@ -107,6 +108,8 @@ namespace Plugin.Ixtano.App.Processors.Click
                 catch (Exception exception)
                 {
                     Log.Error(exception, exception.Message);
+                    deliveryOrder.SetDeliveryProblem(PluginContext.Operations,
+                        "Не удалось провести оплату заказа, попробуйте еще раз или выберите другой тип оплаты.");
                 }
             });
         }

@@ -21,8 +21,6 @@ namespace Plugin.Ixtano.App.Extensions
         public static uint TryToUInt32Parse(this decimal value) => value > 0 && value <= uint.MaxValue ? (uint)value : 0;
 
         public static uint TryToUInt32Parse(this int value) => ((decimal)value).TryToUInt32Parse();
-
-        public static uint TryToUInt32Parse(this long? value) => ((decimal)(value ?? 0)).TryToUInt32Parse();
     }
 
     public static class PolicyExtension

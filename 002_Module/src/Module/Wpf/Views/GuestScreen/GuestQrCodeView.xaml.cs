@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using Awesome.Iiko.ViewSession.Helpers;
 using Plugin.Ixtano.App.Helpers;
 using Plugin.Ixtano.App.Wpf.Base;
@@ -43,6 +44,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
         public static GuestQrCodeView ShowGuestPaymentView()
         {
             GuestQrCodeView resultWindow = null;
+            var shown = new ManualResetEventSlim();
             
             var thread = new Thread(() =>
             {
@@ -51,6 +53,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
                     if (ScreenHelper.GetScreen(item => !item.Primary) != null)
                     {
                         resultWindow = Generator() as GuestQrCodeView;
+                        resultWindow.Closed += (sender, e) => resultWindow.Dispatcher.InvokeShutdown();
                         resultWindow.Show();
 
                     }
@@ -61,10 +64,15 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
                 {
                     Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", e.Message);   
                 }
+
+                shown.Set();
+                if (resultWindow != null)
+                    Dispatcher.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
-            thread.Join();
+            shown.Wait();
 
             return resultWindow;
         }

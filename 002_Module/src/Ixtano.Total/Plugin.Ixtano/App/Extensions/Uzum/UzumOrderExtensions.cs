@@ -118,9 +118,9 @@ namespace Plugin.Ixtano.App.Extensions.Uzum
                 {
                     Title = product.Name,
                     ProductId = productNf.Id.ToString(),
-                    Quantity = amount.TryToUInt32Parse(),
+                    Quantity = amount,
                     UnitPrice = price.ToTiins().TryToUInt32Parse(),
-                    Total = amount.TryToUInt32Parse() * price.ToTiins(),
+                    Total = (amount * price).ToTiins(),
                     ReceiptParams = new ReceiptParams()
                     {
                         Spic = product.Ikpu,
@@ -169,7 +169,7 @@ namespace Plugin.Ixtano.App.Extensions.Uzum
                 var voucher = items.FindLast(item => item.ReceiptParams.Voucher > 0)
                    .ReceiptParams;
 
-                voucher.Voucher -= (items.Sum(item => item.ReceiptParams.Voucher) - amountCert).TryToUInt32Parse();
+                voucher.Voucher -= items.Sum(item => item.ReceiptParams.Voucher) - amountCert;
             }
         }
 
@@ -220,7 +220,7 @@ namespace Plugin.Ixtano.App.Extensions.Uzum
                     .Append(
                         ProductToReceiptItem(
                             compoundItem.PrimaryComponent.Product.Id,
-                            compoundItem.PrimaryComponent.Product.Price,
+                            compoundItem.PrimaryComponent.Price,
                             compoundItem.PrimaryComponent.ResultSum,
                             compoundItem.PrimaryComponent.Product.TaxPercent,
                             compoundItem.Amount, certPaymentSum,
