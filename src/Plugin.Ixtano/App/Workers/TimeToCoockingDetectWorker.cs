@@ -43,7 +43,7 @@ namespace Plugin.Ixtano.App.Workers
             Serilog.Log.Logger)
         { }
 
-        private bool IsHandledOrderRevisionsContains(IOrder order)
+        private bool IsOrderRevisionNotHandled(IOrder order)
         {
             var isContains = handledOrderRevisions.Contains(order.Revision);
 
@@ -68,8 +68,8 @@ namespace Plugin.Ixtano.App.Workers
                 uzumCallCenterPaymentTypes = uzumCallCenterPaymentTypes ?? PluginContext.Operations.GetUzumCallCenterPaymentTypes();
 
                 PluginContext.Operations.GetOrders()
-                    .Where(IsHandledOrderRevisionsContains)
-                    .Where(item => (int)item.Status < (int)OrderStatus.Closed)
+                    .Where(IsOrderRevisionNotHandled)
+                    .Where(item => item.Status < OrderStatus.Closed)
                     .Where(CheckTimeToCook)
                     .ToList()
                     .ForEach(order =>
