@@ -37,7 +37,7 @@ namespace Plugin.Ixtano.App.Services
             _logger = logger;
             _cache = cache;
             _menuItemsClient = menuItemsClient;
-            _fileNomenclature = System.IO.Path.Combine(pluginIntegrationService.GetConfigsDirectoryPath(), _nomenclatureKey);
+            _fileNomenclature = Path.Combine(pluginIntegrationService.GetConfigsDirectoryPath(), _nomenclatureKey);
         }
 
         public ProductDto GetProduct(Guid productId)
@@ -71,11 +71,11 @@ namespace Plugin.Ixtano.App.Services
 
                 using (var stream = new FileStream(_fileNomenclature, FileMode.Open))
                 {
-                    using (TextReader tw = new StreamReader(stream))
+                    using (TextReader reader = new StreamReader(stream))
                     {
-                        var nomenclature = JsonConvert.DeserializeObject<NomenclatureData>(tw.ReadToEnd());
+                        var nomenclature = JsonConvert.DeserializeObject<NomenclatureData>(reader.ReadToEnd());
                         _cache.Add(_nomenclatureKey, nomenclature);
-                        tw.Close();
+                        reader.Close();
                     }
 
                     stream.Close();
@@ -145,12 +145,12 @@ namespace Plugin.Ixtano.App.Services
                 {
                     using (var stream = new FileStream(_fileNomenclature, FileMode.Open))
                     {
-                        using (TextReader tw = new StreamReader(stream))
+                        using (TextReader reader = new StreamReader(stream))
                         {
-                            var nomenclature = JsonConvert.DeserializeObject<NomenclatureData>(tw.ReadToEnd());
+                            var nomenclature = JsonConvert.DeserializeObject<NomenclatureData>(reader.ReadToEnd());
                             if (nomenclature.UpdateAt.AddHours(6) < DateTimeOffset.Now)
                             {
-                                tw.Close();
+                                reader.Close();
                                 stream.Close();
                                 UpdateNomenclature();
                             }
