@@ -153,8 +153,8 @@ namespace Plugin.Ixtano.App.Processors.Uzum
             });
         }
 
-        private bool PayWait(IDeliveryOrder deliveryOrder, IPaymentItem paymentItem, string receiptId) =>
+        private bool PayWait(IDeliveryOrder deliveryOrder, IPaymentItem paymentItem, string transactionId) =>
             PolicyExtension.GetRetryPolicy()
-                .Execute(() => paymentItem.CheckUzumPay(deliveryOrder, receiptId));
+                .Execute(() => paymentItem.CheckUzumPay(deliveryOrder, transactionId));
     }
 }

@@ -159,17 +159,17 @@ namespace Plugin.Ixtano.App.Extensions.Uzum
 
         private static void DeductionCertificateFromOrder(ref List<RegisterItem> items, int amountCert)
         {
-            var itemsWithVoucher = items
+            var vouchersSum = items
                   .Select(x => x.ReceiptParams)
                   .Where(item => item?.Voucher is { })
                   .Sum(item => item.Voucher);
 
-            if (amountCert != itemsWithVoucher)
+            if (amountCert != vouchersSum)
             {
-                var voucher = items.FindLast(item => item.ReceiptParams.Voucher > 0)
+                var lastVoucherParams = items.FindLast(item => item.ReceiptParams.Voucher > 0)
                    .ReceiptParams;
 
-                voucher.Voucher -= items.Sum(item => item.ReceiptParams.Voucher) - amountCert;
+                lastVoucherParams.Voucher -= items.Sum(item => item.ReceiptParams.Voucher) - amountCert;
             }
         }
 
