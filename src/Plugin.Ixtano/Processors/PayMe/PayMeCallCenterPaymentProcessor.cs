@@ -113,7 +113,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                     }
 
                     var response = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(),
-                        paymentItem.Sum - deliveryOrder.GetAmountPaymentType(), deliveryOrder.ToDetail(ReceiptType.Pay))?.Data?.Result
+                        paymentItem.Sum - deliveryOrder.GetAmountPaymentType(), receipt)?.Data?.Result
                         ?.Receipt;
 
                     if (response?.State != State.Created)
