@@ -17,8 +17,7 @@ namespace Plugin.Ixtano.App.Wpf.Views
             var view = new ClosePopupView();
             var model = new ClosePopupModel(title, description);
             var viewModel = new ClosePopupViewModel();
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
     }
 }

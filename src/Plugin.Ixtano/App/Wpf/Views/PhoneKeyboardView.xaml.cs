@@ -18,8 +18,7 @@ namespace Plugin.Ixtano.App.Wpf.Views
             var view = new PhoneKeyboardView();
             var model = new PhoneKeyboardModel(title, description, onApply, onGoToBack);
             var viewModel = new PhoneKeyboardViewModel();
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
     }
 }

@@ -19,8 +19,7 @@ namespace Plugin.Ixtano.App.Wpf.Views
             var model = new WaitPayModel(title, description, onPaid, onCancel, checkPay);
             var viewModel = new WaitPayViewModel();
             onStart(view);
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
     }
 }

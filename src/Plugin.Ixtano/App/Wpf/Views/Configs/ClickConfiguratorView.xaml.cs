@@ -18,8 +18,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.Configs
             var view = new ClickConfiguratorView();
             var model = new ClickConfiguratorModel(viewManager);
             var viewModel = new ClickConfiguratorViewModel();
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
     }
 }

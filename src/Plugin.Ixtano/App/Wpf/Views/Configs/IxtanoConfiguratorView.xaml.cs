@@ -18,8 +18,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.Configs
             var view = new IxtanoConfiguratorView();
             var model = new IxtanoConfiguratorModel(viewManager);
             var viewModel = new IxtanoConfiguratorViewModel();
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
     }
 }

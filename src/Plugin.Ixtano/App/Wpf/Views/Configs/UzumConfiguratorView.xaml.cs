@@ -18,8 +18,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.Configs
             var view = new UzumConfiguratorView();
             var model = new UzumConfiguratorModel(viewManager);
             var viewModel = new UzumConfiguratorViewModel();
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
     }
 }

@@ -34,8 +34,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
             var view = new GuestQrCodeView();
             var model = new GuestQrCodeModel();
             var viewModel = new GuestQrCodeViewModel();
-            var window = MvvmFactory.CreateWindow(model, viewModel, view);
-            return window;
+            return MvvmFactory.CreateWindow(model, viewModel, view);
         }
         
         /// <summary>
