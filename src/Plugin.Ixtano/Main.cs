@@ -1,7 +1,11 @@
-namespace Plugin.Ixtano {
-    
-    public static class Main {
-        public static void Run(System.Collections.Generic.Stack<System.IDisposable> subscriptions)
+using System;
+using System.Collections.Generic;
+
+namespace Plugin.Ixtano
+{
+    public static class Main
+    {
+        public static void Run(Stack<IDisposable> subscriptions)
         {
             subscriptions.Push(App.Processors.Click.ClickPaymentProcessor.Register());
             subscriptions.Push(App.Processors.Click.ClickCallCenterPaymentProcessor.Register());
