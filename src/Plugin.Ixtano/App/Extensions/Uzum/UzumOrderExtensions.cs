@@ -169,7 +169,7 @@ namespace Plugin.Ixtano.App.Extensions.Uzum
                 var lastVoucherParams = items.FindLast(item => item.ReceiptParams.Voucher > 0)
                    .ReceiptParams;
 
-                lastVoucherParams.Voucher -= items.Sum(item => item.ReceiptParams.Voucher) - amountCert;
+                lastVoucherParams.Voucher -= vouchersSum - amountCert;
             }
         }
 
